@@ -330,7 +330,7 @@ public sealed class DiagnosticRun
         {
             ct.ThrowIfCancellationRequested();
             var r = await Icmp.ProbeAsync(ip, 64, 1000);
-            if (r.Status == ProbeStatus.Echo) rtts.Add(r.RttMs); else lost++;
+            if (r.Status == ProbeStatus.Reply) rtts.Add(r.RttMs); else lost++;
             // The 150 ms pause between probes means 20 probes take at least about 3 s on top of
             // the reply times.
             await Task.Delay(150, ct);

@@ -727,7 +727,7 @@ public partial class MainWindow : Window
             await Task.WhenAll(_services.Select(async r =>
             {
                 await gate.WaitAsync(cts.Token);
-                try { await ServiceLatency.MeasureAsync(r, token: cts.Token); }
+                try { await ServiceLatency.MeasureAsync(r, 5, cts.Token); }
                 finally { gate.Release(); }
             }));
             // Assumes Level is ordered by severity, so Warn and anything worse counts as needing
@@ -752,7 +752,7 @@ public partial class MainWindow : Window
         try
         {
             var s = MemoryInfo.Status();
-            var top = await Task.Run(() => MemoryInfo.TopPrograms());
+            var top = await Task.Run(() => MemoryInfo.TopPrograms(40));
 
             // Both loads use the same bands: under 80% ok, 80–89% warning, 90% and above bad.
             var loadLevel = s.LoadPct >= 90 ? Level.Bad : s.LoadPct >= 80 ? Level.Warn : Level.Ok;

@@ -20,7 +20,7 @@ public sealed class AppSettings
 
     public double MonthlyQuotaGb { get; set; } = 215;
 
-    public int AlertPercent { get; set; }
+    public int AlertPercent { get; set; } = 80;
 
     public int CycleStartDay { get; set; } = 1;
 
@@ -42,14 +42,14 @@ public sealed class AppSettings
     public bool PrivateAsLan { get; set; }       // Private (RFC1918/ULA) hedefleri LAN sayılsın mı
     public double PlanDownMbps { get; set; }     // Paket indirme (Mbps)
     public double PlanUpMbps { get; set; }       // Paket yükleme (Mbps)
-    public string SpeedServer { get; set; } = OstClient.DefaultServer;   // OST sunucu adı
+    public string SpeedServer { get; set; } = SpeedTest.DefaultServer;   // OST sunucu adı
 
     // ---- Merkez ----
     public string CentralUrl { get; set; } = "";
     public string CentralToken { get; set; } = "";
     public string CustomerCode { get; set; } = "";
 
-    public string DeviceId { get; set; } = "";
+    public string DeviceId { get; set; } = Guid.NewGuid().ToString("N");
     public string DeviceName { get; set; } = "";
     public bool CentralSendApps { get; set; }
     public DateTime CentralLastEvent { get; set; }

@@ -11,6 +11,14 @@ public sealed record ProcMem(string Name, int Count, long WorkingSet, long Priva
     public string PctText => $"{PctOfTotal:0.0}%";
 }
 
+/// <summary>
+/// Memória física (carga em %, total e disponível) e comprometida (em uso e limite), em bytes.
+/// </summary>
+public sealed record MemStatus(int LoadPct, long Total, long Available, long CommitUsed, long CommitLimit)
+{
+    public long Used => Total - Available;
+}
+
 public static class MemoryInfo
 {
     private const uint ProcessQueryLimited = 0x1000;

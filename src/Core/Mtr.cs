@@ -94,6 +94,8 @@ public sealed class MtrSession
 {
     private const int MaxHops = 30;
 
+    public MtrSession(string target) { Target = target; }
+
     public string Target { get; }
     public IPAddress? Address { get; private set; }
     public int IntervalMs { get; init; } = 500;

@@ -61,11 +61,14 @@ public sealed record SpeedResult(
 
 public sealed class SpeedTest
 {
+    /// <summary>Servidor padrão: vazio, que o teste e a aba Ajustes leem como Cloudflare.</summary>
+    public const string DefaultServer = "";
+
     // 6 fluxos, 10 s por fase; os 2 s iniciais (aquecimento) ficam fora da conta.
     private const int Streams = 6;
     private static readonly TimeSpan PhaseDuration = TimeSpan.FromSeconds(10);
     private static readonly TimeSpan Warmup = TimeSpan.FromSeconds(2);
-    private static readonly IPAddress LagTarget = IPAddress.Parse("1.1.1.1"); // ping de referência p/ latência carregada
+    public static IPAddress LagTarget { get; set; } = IPAddress.Parse("1.1.1.1"); // ping de referência p/ latência carregada
 
     /// <summary>Evento de progresso: fase e valor atual (ms no ping, Mbps no download/upload).</summary>
     public event Action<SpeedPhase, double>? Progress;
@@ -154,7 +157,7 @@ public sealed class SpeedTest
             // a fase ociosa entra inteira.
             var loaded = current != SpeedPhase.Ping && (DateTime.Now - _phaseStarted).TotalSeconds <= 1.5;
             if (!loaded && !ct.IsCancellationRequested)
-                lock (_lag) _lag[current].Add(r.Status == IcmpStatus.Success ? r.RttMs : 1000);
+                lock (_lag) _lag[current].Add(r.Status == ProbeStatus.Reply ? r.RttMs : 1000);
             try { await Task.Delay(250, ct); } catch { break; }
         }
     }

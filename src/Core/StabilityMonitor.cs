@@ -156,7 +156,7 @@ public sealed class StabilityMonitor
 
     // ---------- recording & event detection ----------
 
-    private void Record(DateTime when, ProbeResult[] r)
+    internal void Record(DateTime when, ProbeResult[] r)
     {
         // Minute bucket key in local time with seconds dropped; it matches the "yyyy-MM-ddTHH:mm"
         // format used when saving.

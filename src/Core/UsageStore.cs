@@ -51,7 +51,7 @@ public sealed class UsageStore
     }
 
     /// <summary>Hourly buckets in [from, to), oldest first. Used by the Analytics chart.</summary>
-    public List<(DateTime Hour, UsageTotals Bytes)> Hourly(DateTime from, DateTime to)
+    public List<(DateTime Hour, UsageTotals Totals)> Hourly(DateTime from, DateTime to)
     {
         lock (_lock)
             return _hours.Where(kv => kv.Key >= from && kv.Key < to)
@@ -61,7 +61,7 @@ public sealed class UsageStore
     }
 
     /// <summary>One entry per calendar day for the last `days`, newest first, zero-filled. Always returns the full range.</summary>
-    public List<(DateTime Day, UsageTotals Bytes)> Daily(int days)
+    public List<(DateTime Day, UsageTotals Totals)> Daily(int days)
     {
         // With days = 7 on the 20th, first is midnight on the 14th, and the result holds 7 dates
         // including today.
