@@ -22,16 +22,16 @@ public static class IfTable
     {
         var list = new List<IfInfo>();
         if (GetIfTable2(out var table) != 0) return list;
+        int count;
         byte[] b;
         try
         {
-            var n = Marshal.ReadInt32(table);
-            b = new byte[8 + n * RowSize];
+            count = Marshal.ReadInt32(table);
+            b = new byte[8 + count * RowSize];
             Marshal.Copy(table, b, 0, b.Length);
         }
         finally { FreeMibTable(table); }
 
-        var count = BitConverter.ToInt32(b, 0);
         for (var i = 0; i < count; i++)
         {
             var p = 8 + i * RowSize;

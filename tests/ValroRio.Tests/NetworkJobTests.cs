@@ -76,6 +76,20 @@ public class NetworkJobTests
     }
 
     [Fact]
+    public void Only_real_physical_adapters_that_are_up_are_counted_automatically()
+    {
+        static IfInfo If(uint type = 6, bool up = true, bool hw = true, bool filter = false) => new(Guid.NewGuid(), "a", "d", type, up, hw, filter, 0, 0, 0, 0);
+        Assert.True(IfTable.IsAutoCounted(If()));
+        Assert.True(IfTable.IsAutoCounted(If(type: 71)));
+        Assert.False(IfTable.IsAutoCounted(If(up: false)));
+        Assert.False(IfTable.IsAutoCounted(If(hw: false)));
+        Assert.True(IfTable.IsSelectable(If(up: false, hw: false)));
+        Assert.False(IfTable.IsSelectable(If(type: 24)));
+        Assert.False(IfTable.IsSelectable(If(type: 131)));
+        Assert.False(IfTable.IsSelectable(If(filter: true)));
+    }
+
+    [Fact]
     public async Task Pipe_client_hands_the_service_snapshot_to_the_bandwidth_monitor()
     {
         var snap = new NetSnapshot("boot1", 1, 2, 3, 4, 5, 6, 7, new() { ["app"] = [1, 2, 3, 4, 5, 6] });
