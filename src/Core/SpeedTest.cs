@@ -101,6 +101,7 @@ public sealed class SpeedTest
         {
             Timeout = Timeout.InfiniteTimeSpan, // cada fluxo controla o próprio fim pela PhaseDuration
         };
+        using var stopPinger = CancellationTokenSource.CreateLinkedTokenSource(ct);
         try
         {
             // Força HTTP/1.1: cada fluxo usa a sua própria conexão TCP.
@@ -111,7 +112,6 @@ public sealed class SpeedTest
             http.DefaultRequestHeaders.UserAgent.ParseAdd("ValroRio/1.0");
 
             // ICMP discreto a cada 250 ms durante o teste, para medir lag sob carga (download/upload saturando o rádio, buffers de fila cheios).
-            using var stopPinger = CancellationTokenSource.CreateLinkedTokenSource(ct);
             var pinger = Task.Run(() => PingerAsync(stopPinger.Token));
             // The pinger starts about 2 s before the HTTP ping so the idle bucket gets several
             // ICMP samples; Median needs at least 3 per phase or the grade stays null.
@@ -139,6 +139,7 @@ public sealed class SpeedTest
         }
         finally
         {
+            stopPinger.Cancel();
             http.Dispose();
         }
     }
