@@ -107,10 +107,10 @@ public sealed class RouteWatcher
         t.Rtt = reached ? found[^1].RttMs : null;
 
         // Reached is null only before the first completed trace, which sets the baseline without
-        // comparing.
+        // comparing; a cut-off first trace leaves Hops null for the first answered one to fill.
         if (t.Reached == null)
         {
-            t.Hops = hops; t.Reached = reached;
+            t.Hops = reached ? hops : null; t.Reached = reached;
             AddEvent(t.Name, "Rota inicial", $"{hops.Length} saltos: {RouteTarget.FormatPath(hops)}");
         }
         else
@@ -131,9 +131,9 @@ public sealed class RouteWatcher
             // look like a route change.
             if (reached)
             {
-                // A matching path fills earlier gaps from the new trace and drops any unconfirmed
-                // candidate.
-                if (SamePath(t.Hops!, hops)) { t.Hops = Merge(t.Hops!, hops); t.Pending = null; }
+                // A matching path (or the first answered one) fills earlier gaps from the new trace
+                // and drops any unconfirmed candidate.
+                if (t.Hops == null || SamePath(t.Hops, hops)) { t.Hops = Merge(t.Hops ?? hops, hops); t.Pending = null; }
                 else if (t.Pending != null && SamePath(t.Pending, hops))
                 {
                     var before = t.Hops!;

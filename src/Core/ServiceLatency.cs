@@ -84,7 +84,7 @@ public static class ServiceLatency
             r.Ip = ip.ToString();
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-        catch { r.Fails = samples; r.Level = Level.Bad; r.Status = "Falha no DNS"; r.Refresh(); return; }
+        catch { r.Fails = samples; r.Ms = r.JitterMs = r.DnsMs = null; r.Ip = "—"; r.Level = Level.Bad; r.Status = "Falha no DNS"; r.Refresh(); return; }
 
         // Its result is discarded so first-connection costs do not skew the measured samples.
         await ConnectAsync(ip, r.Target.Port, ct);   // aquece a rota

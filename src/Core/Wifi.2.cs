@@ -83,6 +83,8 @@ public static class Wifi
             // even when nearby networks were listed.
             var current = state == StateConnected ? ReadConnection(h, guid, desc) : null;
             var (nets, note) = ReadBss(h, guid, current);
+            // The connected BSS entry's frequency tells 6 GHz apart, which the channel number cannot.
+            if (current != null && nets.FirstOrDefault(n => n.Connected) is { } bss) current = current with { Band = bss.Band };
             // An empty SSID with no other note means the connection is up but the name was
             // withheld.
             if (current is { Ssid.Length: 0 } && note is null)
@@ -119,7 +121,8 @@ public static class Wifi
             // Null when the driver does not report RSSI; Analyze then falls back to the scan list
             // or to quality.
             var rssi = QueryInt(h, guid, OpRssi);
-            // Channel 0 makes BandOfChannel return "?", so neither band branch in Analyze runs.
+            // Channel 0 makes BandOfChannel return "?", so neither band branch in Analyze runs
+            // unless ScanAsync finds the connected BSS entry.
             var channel = QueryInt(h, guid, OpChannel) ?? 0;
             return new WifiConnection(desc, Encoding.UTF8.GetString(ssid), Mac(bssid), quality,
                 rssi, receiveRate, txRate, Standard(phy), Security(auth), channel, BandOfChannel(channel));
@@ -197,7 +200,8 @@ public static class Wifi
     };
 
     /// <summary>
-    /// Derived from the channel number alone, so a 6 GHz connection is labeled 2,4 or 5 GHz.
+    /// Derived from the channel number alone, so a 6 GHz connection reads as 2,4 or 5 GHz until
+    /// ScanAsync takes the band of the connected BSS entry.
     /// </summary>
     static string BandOfChannel(int ch) => ch switch
     {
@@ -297,7 +301,7 @@ public static class Wifi
             var crowded = mine.Count(n => n.Band == "5 GHz" && n.Channel == c.Channel && n.Rssi > -85);
             // 5 GHz channels do not overlap here, so only exact matches are counted; DFS channels
             // are left out of the candidates.
-            var quiet = Channels5.MinBy(ch => mine.Where(n => n.Channel == ch).Sum(n => Weight(n.Rssi)));
+            var quiet = Channels5.MinBy(ch => mine.Where(n => n.Band == "5 GHz" && n.Channel == ch).Sum(n => Weight(n.Rssi)));
             r.Add(crowded >= 3
                 ? new Advice(Level.Warn, $"Canal {c.Channel} disputado", $"{crowded} redes vizinhas no mesmo canal. O canal {quiet} está mais livre.")
                 : new Advice(Level.Ok, $"5 GHz no canal {c.Channel}", "Banda rápida e com pouca interferência."));

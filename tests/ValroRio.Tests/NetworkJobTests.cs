@@ -122,3 +122,58 @@ public class NetworkJobTests
         Assert.Null(client.Latest);
     }
 }
+
+/// <summary>Runs alone: these tests stop loopback from answering pings, or count every echo sent.</summary>
+[CollectionDefinition(nameof(LoopbackEchoTests), DisableParallelization = true)]
+[Collection(nameof(LoopbackEchoTests))]
+public class LoopbackEchoTests
+{
+    const string IgnoreEcho = "/proc/sys/net/ipv4/icmp_echo_ignore_all";
+
+    /// <summary>The kernel's count of ICMP echo requests sent: a header row of names, then one of values.</summary>
+    static long EchosSent()
+    {
+        var rows = File.ReadLines("/proc/net/snmp").Where(l => l.StartsWith("Icmp:")).Select(l => l.Split(' ')).ToArray();
+        return long.Parse(rows[1][Array.IndexOf(rows[0], "OutEchos")]);
+    }
+
+    [Fact]
+    public async Task Route_watch_takes_the_first_answered_trace_as_the_route()
+    {
+        var w = new RouteWatcher();
+        w.SetTargets(["127.0.0.1"]);
+        var t = w.Targets[0];
+        int done = 0;
+        t.PropertyChanged += (_, _) => { if (t.State != "Verificando…") Interlocked.Increment(ref done); };
+        async Task Checked(int n) { for (int i = 0; i < 200 && done < n; i++) await Task.Delay(100); Assert.Equal(n, done); }
+
+        using var cts = new CancellationTokenSource();
+        Task run;
+        File.WriteAllText(IgnoreEcho, "1");
+        try { run = w.RunAsync(cts.Token); await Checked(1); }
+        finally { File.WriteAllText(IgnoreEcho, "0"); }
+        Assert.Equal("Destino sem resposta", t.State);
+        w.CheckNow(); await Checked(2);
+        w.CheckNow(); await Checked(3);
+        cts.Cancel();
+        await run;
+
+        Assert.Contains(w.Events, e => e.Kind == "Destino voltou");
+        Assert.DoesNotContain(w.Events, e => e.Kind == "Rota mudou");
+        Assert.Equal("OK", t.State);
+        Assert.Equal(0, t.Changes);
+        Assert.Equal(["127.0.0.1"], t.Hops!);
+    }
+
+    [Fact]
+    public async Task Speed_test_throws_when_nothing_listens_and_stops_pinging()
+    {
+        SpeedTest.LagTarget = IPAddress.Loopback;
+        var test = new SpeedTest($"http://127.0.0.1:{SettingsAndSpeedTests.FreePort()}/");
+        await Assert.ThrowsAnyAsync<HttpRequestException>(() => test.RunAsync(CancellationToken.None));
+        await Task.Delay(500);
+        var sent = EchosSent();
+        await Task.Delay(1500);
+        Assert.Equal(sent, EchosSent());
+    }
+}
