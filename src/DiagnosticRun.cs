@@ -187,7 +187,7 @@ public sealed class DiagnosticRun
         // Only outages that started in the last 24 h are kept; the same list feeds Decide and the
         // report.
         _outages = App.Stability.Events.Where(e => e.Start >= since).ToList();
-        var sum = App.Stability.Summary(2, since);
+        var sum = App.Stability.Summary(StabilityMonitor.Internet, since);
         // Fewer than 60 samples in the window are treated as too little history to grade
         // stability.
         if (sum.Sent < 60)

@@ -51,13 +51,13 @@ public sealed class AppUsageStore
                 // snapshot counts its full cumulative value as this step's traffic.
                 long D(int i) => Math.Max(0, cur[i] - (old?[i] ?? 0));
 
-                // private (2-3) bacakları ayara göre LAN'a ya da internete sayılır
-                var wan = D(4);
-                var wup = D(5);
-                var lan = D(0);
-                var lup = D(1);
-                if (privateAsLan) { lan += D(2); lup += D(3); }
-                else { wan += D(2); wup += D(3); }
+                // private bacakları ayara göre LAN'a ya da internete sayılır
+                var wan = D(AppSlot.InetRx);
+                var wup = D(AppSlot.InetTx);
+                var lan = D(AppSlot.LanRx);
+                var lup = D(AppSlot.LanTx);
+                if (privateAsLan) { lan += D(AppSlot.PrivRx); lup += D(AppSlot.PrivTx); }
+                else { wan += D(AppSlot.PrivRx); wup += D(AppSlot.PrivTx); }
 
                 // Apps with no traffic this step get neither a day entry nor a rate, so they drop
                 // out of the live list.
@@ -68,7 +68,7 @@ public sealed class AppUsageStore
                 t[2] += lan;
                 t[3] += lup;
                 // Only internet traffic sets a rate; apps moving only LAN bytes show no live rate.
-                if (wan + wup > 0) _rates[name] = ((double)wan / elapsed, (double)wup / elapsed);
+                if (wan + wup > 0) _rates[name] = (wan / elapsed, wup / elapsed);
             }
 
             _prev = snap;

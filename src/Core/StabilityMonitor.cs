@@ -343,7 +343,7 @@ public sealed class StabilityMonitor
                 for (int i = 0; i < 3; i++)
                 {
                     m.Sent[i] = 60;
-                    double baseMs = i switch { 0 => 2, 1 => 5, _ => 12 };
+                    double baseMs = i switch { Gateway => 2, Provider => 5, _ => 12 };
                     m.RttSum[i] = (long)(60 * (baseMs + rng.NextDouble() * 3));
                     m.RttMax[i] = (int)(baseMs + rng.Next(5, 40));
                 }
@@ -351,11 +351,11 @@ public sealed class StabilityMonitor
                 int idx = (int)(t - start).TotalMinutes;
                 // Minutes 301 to 303 and 901 to 911 match the two demo events added below.
                 if (idx is > 300 and < 304)          // gateway + provider gone
-                { m.Lost[0] = 40; m.Lost[1] = 40; m.Lost[2] = 40; }
+                { m.Lost[Gateway] = 40; m.Lost[Provider] = 40; m.Lost[Internet] = 40; }
                 if (idx is > 900 and < 912)          // provider gone
-                { m.Lost[1] = 50; m.Lost[2] = 50; }
+                { m.Lost[Provider] = 50; m.Lost[Internet] = 50; }
                 if (idx % 97 == 0)
-                    m.Lost[2] = 2;
+                    m.Lost[Internet] = 2;
                 _minutes[t] = m;
             }
 

@@ -28,7 +28,7 @@ public sealed class NetCollector : IDisposable {
     /// Layout, used by both _totals and the per-app arrays: 0/1 Lan rx/tx, 2/3 Private rx/tx, 4/5
     /// Internet rx/tx.
     /// </summary>
-    private readonly long[] _totals = new long[6];
+    private readonly long[] _totals = new long[AppSlot.Count];
     private readonly Dictionary<string, long[]> _apps = new Dictionary<string, long[]>(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<int, (string name, long validUntil)> _pidNames
         = new Dictionary<int, (string, long)>();
@@ -71,9 +71,9 @@ public sealed class NetCollector : IDisposable {
 
         var klass = _classifier.Classify(source, destination);
         var idx = klass switch {
-            NetClass.Lan => rx ? 0 : 1,
-            NetClass.Private => rx ? 2 : 3,
-            NetClass.Internet => rx ? 4 : 5,
+            NetClass.Lan => rx ? AppSlot.LanRx : AppSlot.LanTx,
+            NetClass.Private => rx ? AppSlot.PrivRx : AppSlot.PrivTx,
+            NetClass.Internet => rx ? AppSlot.InetRx : AppSlot.InetTx,
             _ => -1,
         };
         // Classes other than these three are not counted anywhere.
@@ -87,7 +87,7 @@ public sealed class NetCollector : IDisposable {
         lock (_lock) {
             _totals[idx] += size;
             if (!_apps.TryGetValue(app, out var c)) {
-                _apps[app] = c = new long[6];
+                _apps[app] = c = new long[AppSlot.Count];
             }
             c[idx] += size;
         }
@@ -133,7 +133,8 @@ public sealed class NetCollector : IDisposable {
             // The arrays are cloned under the lock, so the caller's copy does not change as
             // traffic keeps arriving.
             return new NetSnapshot(_boot,
-                _totals[0], _totals[1], _totals[2], _totals[3], _totals[4], _totals[5],
+                _totals[AppSlot.LanRx], _totals[AppSlot.LanTx], _totals[AppSlot.PrivRx], _totals[AppSlot.PrivTx],
+                _totals[AppSlot.InetRx], _totals[AppSlot.InetTx],
                 Interlocked.Read(ref _events),
                 _apps.ToDictionary(kv => kv.Key, kv => (long[])kv.Value.Clone()));
         }
