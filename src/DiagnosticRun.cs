@@ -90,7 +90,7 @@ public sealed class DiagnosticRun
             // The analyzer's Info level is shown as Ok; only Warn and Bad advice affect the Wi-Fi
             // grade and become findings.
             _wifi.Finish(worst == Level.Info ? Level.Ok : worst,
-                $"{conn.Ssid} · {conn.Band} canal {conn.Channel} · sinal {rssi} dBm ({Wifi.SignalLabel(rssi).Item2.ToLowerInvariant()}) · link {Math.Min(conn.RxMbps, conn.TxMbps):0} Mbps");
+                $"{conn.Ssid} · {conn.Band} canal {conn.Channel} · sinal {rssi} dBm ({Wifi.SignalLabel(rssi).Label.ToLowerInvariant()}) · link {Math.Min(conn.RxMbps, conn.TxMbps):0} Mbps");
             foreach (var a in advice.Where(a => a.Level >= Level.Warn))
                 Findings.Add(new(a.Level, a.Title, a.Detail));
         }
@@ -307,15 +307,13 @@ public sealed class DiagnosticRun
 
     private static string LagExplanation(SpeedResult s)
     {
-        // The variable names are crossed: `up` holds the download bloat and `dn` holds the upload
-        // bloat, and the text below relies on that mapping.
-        var up = s.BloatDownMs ?? 0; var dn = s.BloatUpMs ?? 0;
+        var down = s.BloatDownMs ?? 0; var up = s.BloatUpMs ?? 0;
         // One direction is singled out only when it is more than twice the other and at least 60
         // ms. With 90 and 30 ms the upload is named; with 50 and 10 ms neither is, because 50 is
         // below 60.
-        var direction = dn > up * 2 && dn >= 60 ? $"quando alguém ENVIA dados (backup na nuvem, fotos, transmissão ao vivo): a latência sobe +{dn:0} ms no upload (no download, só +{up:0} ms)"
-            : up > dn * 2 && up >= 60 ? $"quando alguém BAIXA dados (downloads, atualizações, streaming): a latência sobe +{up:0} ms no download (no upload, +{dn:0} ms)"
-            : $"com a internet em uso: a latência sobe +{up:0} ms no download e +{dn:0} ms no upload";
+        var direction = up > down * 2 && up >= 60 ? $"quando alguém ENVIA dados (backup na nuvem, fotos, transmissão ao vivo): a latência sobe +{up:0} ms no upload (no download, só +{down:0} ms)"
+            : down > up * 2 && down >= 60 ? $"quando alguém BAIXA dados (downloads, atualizações, streaming): a latência sobe +{down:0} ms no download (no upload, +{up:0} ms)"
+            : $"com a internet em uso: a latência sobe +{down:0} ms no download e +{up:0} ms no upload";
         return "Chamadas de vídeo e jogos travam " + direction + ". A velocidade está boa; o que falta é controle de fila no roteador/ONT (SQM, Smart Queue ou QoS adaptativo).";
     }
 

@@ -983,7 +983,7 @@ public partial class MainWindow : Window
         }
         // An empty box returns null with ok true, meaning "use the default". Only a non-http(s) or
         // relative address is rejected.
-        string? ssId = ValidUrl(SpeedServerBox.Text, "servidor de velocidade", out bool ok1);
+        string? speedServer = ValidUrl(SpeedServerBox.Text, "servidor de velocidade", out bool ok1);
         if (!ok1) return;
         string? central = ValidUrl(CentralUrlBox.Text, "painel central", out bool ok2);
         if (!ok2) return;
@@ -998,7 +998,7 @@ public partial class MainWindow : Window
         // Stability is applied immediately, not just stored, so the monitor starts or stops
         // without a restart.
         App.Instance.SetStability(s.StabilityEnabled);
-        s.SpeedServer = ssId;
+        s.SpeedServer = speedServer;
         s.RouteIntervalSec = rsec;
         s.RouteAlerts = RouteAlertsBox.IsChecked == true;
         s.CentralUrl = central;

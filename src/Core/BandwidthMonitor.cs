@@ -86,18 +86,18 @@ public sealed class BandwidthMonitor : IDisposable
             long rx = inU + inN, tx = outU + outN;
 
             var snap = Service?.Latest;
-            var mine = new Pending(DateTime.Now, elapsed, rx, tx) { LanRx = inN, LanTx = outN };
+            var thisTick = new Pending(DateTime.Now, elapsed, rx, tx) { LanRx = inN, LanTx = outN };
             // Without a snapshot, anything still pending is flushed unsplit and the carry-over is
             // reset, so a later snapshot starts from a fresh baseline.
             if (snap is null)
             {
                 foreach (var p in _pending) outSamples.Add(Settle(p, null));
                 _pending.Clear(); _prevSnap = null; _aheadRx = _aheadTx = 0;
-                outSamples.Add(Settle(mine, null));
+                outSamples.Add(Settle(thisTick, null));
             }
             else
             {
-                _pending.Add(mine);
+                _pending.Add(thisTick);
                 var (lrx, ltx) = LanDelta(snap);
                 // The service's LAN bytes are spread oldest-first over the pending ticks; whatever
                 // does not fit is kept, but never more than this snapshot's own delta.
@@ -148,15 +148,15 @@ public sealed class BandwidthMonitor : IDisposable
         {
             if (pinned is { } id ? inter.Id != id : !IfTable.IsAutoCounted(inter)) continue;
             var key = inter.Id.ToString();
-            var cur = ((long)inter.InUcast, (long)inter.OutUcast, (long)inter.InNonUcast, (long)inter.OutNonUcast);
+            var cur = (InU: (long)inter.InUcast, OutU: (long)inter.OutUcast, InN: (long)inter.InNonUcast, OutN: (long)inter.OutNonUcast);
             if (_last.TryGetValue(key, out var prev))
             {
                 // Each counter is summed only when it has not decreased; a counter reset or wrap
                 // adds nothing rather than a negative delta.
-                if (cur.Item1 >= prev.InU) inU += cur.Item1 - prev.InU;
-                if (cur.Item2 >= prev.OutU) outU += cur.Item2 - prev.OutU;
-                if (cur.Item3 >= prev.InN) inN += cur.Item3 - prev.InN;
-                if (cur.Item4 >= prev.OutN) outN += cur.Item4 - prev.OutN;
+                if (cur.InU >= prev.InU) inU += cur.InU - prev.InU;
+                if (cur.OutU >= prev.OutU) outU += cur.OutU - prev.OutU;
+                if (cur.InN >= prev.InN) inN += cur.InN - prev.InN;
+                if (cur.OutN >= prev.OutN) outN += cur.OutN - prev.OutN;
             }
             _last[key] = cur;
         }

@@ -82,16 +82,16 @@ public static class MemoryInfo
     public static string? KnownLeak(IEnumerable<ProcMem> programs)
     {
         var list = programs.ToList();
-        // Despite the name, this is 1500 MiB (1,572,864,000 bytes).
-        const long gb = 1500L << 20;
+        // 1500 MiB (1,572,864,000 bytes).
+        const long leakLimit = 1500L << 20;
         var dwm = list.FirstOrDefault(p => p.Name.Equals("dwm", StringComparison.OrdinalIgnoreCase));
-        if (dwm is not null && dwm.Private > gb)
+        if (dwm is not null && dwm.Private > leakLimit)
             return $"O gerenciador de janelas do Windows (dwm) está reservando {dwm.PrivateText} — o normal é menos de 500 MB. " +
                    "É um vazamento conhecido de alguns drivers de vídeo (principalmente Intel). Reiniciar o computador resolve na hora; " +
                    "atualizar o driver de vídeo resolve de vez.";
         var search = list.FirstOrDefault(p => p.Name.Equals("SearchHost", StringComparison.OrdinalIgnoreCase)
                                               || p.Name.Equals("SearchIndexer", StringComparison.OrdinalIgnoreCase));
-        if (search is not null && search.Private > gb)
+        if (search is not null && search.Private > leakLimit)
             return $"A pesquisa do Windows ({search.Name}) está reservando {search.PrivateText}, bem acima do normal. Reiniciar o computador resolve.";
         return null;
     }

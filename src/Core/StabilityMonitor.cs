@@ -163,7 +163,7 @@ public sealed class StabilityMonitor
         var key = new DateTime(when.Year, when.Month, when.Day, when.Hour, when.Minute, 0);
 
         var failed = new bool[3];
-        StabilityEvent? opened = null;
+        StabilityEvent? ended = null;
         lock (_lock)
         {
             if (!_minutes.TryGetValue(key, out var minute))
@@ -218,8 +218,8 @@ public sealed class StabilityMonitor
                 // don't stretch the event.
                 if (_okStreak >= 3)
                 {
-                    opened = Classify(_outageStart.Value, when.AddSeconds(-3));
-                    _events.Add(opened);
+                    ended = Classify(_outageStart.Value, when.AddSeconds(-3));
+                    _events.Add(ended);
                     _outageStart = null;
                 }
             }
@@ -229,7 +229,7 @@ public sealed class StabilityMonitor
 
         // Raised outside the lock so a handler can call back into Events or Summary without
         // blocking Record.
-        if (opened != null) Outage?.Invoke(opened);
+        if (ended != null) Outage?.Invoke(ended);
     }
 
     private StabilityEvent Classify(DateTime start, DateTime end)

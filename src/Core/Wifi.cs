@@ -107,8 +107,7 @@ public static class Wifi
             var ssid = new byte[ssidLen];
             Marshal.Copy(data + 8 + 516, ssid, 0, ssidLen);
             var bssid = new byte[6];
-            // The BSSID follows ssidLen(4)+ssid(32)+bssType(4) at +516, i.e. 516+40 = 556? No:
-            // 512+4+32 = 548, +4 bssType = 552.
+            // The BSSID follows ssidLen(4), ssid(32) and bssType(4): 512 + 40 = 552.
             Marshal.Copy(data + 8 + 552, bssid, 0, 6);
             var phy = Marshal.ReadInt32(data, 8 + 560);
             var quality = Marshal.ReadInt32(data, 8 + 568);
@@ -236,7 +235,7 @@ public static class Wifi
     };
 
     /// <summary>Human label for a signal strength in dBm.</summary>
-    public static (Level L, string label) SignalLabel(int rssi) => rssi switch
+    public static (Level Level, string Label) SignalLabel(int rssi) => rssi switch
     {
         >= -55 => (Level.Ok, "Excelente"),
         >= -65 => (Level.Ok, "Bom"),
@@ -268,7 +267,7 @@ public static class Wifi
         var own = scan.Networks.Where(n => n.Ssid == c.Ssid && n.Ssid.Length > 0).Select(n => n.Bssid).ToList();
         // Excludes our own BSSIDs and any radio that looks like the same hardware, so only
         // neighbours count as interference.
-        var mine = scan.Networks.Where(n => !n.Connected && !own.Contains(n.Bssid) &&
+        var neighbours = scan.Networks.Where(n => !n.Connected && !own.Contains(n.Bssid) &&
                                             !own.Any(o => SameDevice(o, n.Bssid))).ToList();
 
         if (c.Band == "2,4 GHz")
@@ -285,10 +284,10 @@ public static class Wifi
 
             // 2.4 GHz channels are 20 MHz wide on a 5 MHz grid, so channels less than 5 apart
             // overlap; very weak ones (≤ -82 dBm) are ignored.
-            var crowded = mine.Count(n => n.Band == "2,4 GHz" && Math.Abs(n.Channel - c.Channel) < 5 && n.Rssi > -82);
+            var crowded = neighbours.Count(n => n.Band == "2,4 GHz" && Math.Abs(n.Channel - c.Channel) < 5 && n.Rssi > -82);
             // Only the non-overlapping 1/6/11 are candidates; each neighbour is weighted by signal
             // so one strong AP outweighs several faint ones.
-            var quiet = Channels24.MinBy(ch => mine.Where(n => n.Band == "2,4 GHz" && Math.Abs(n.Channel - ch) < 5)
+            var quiet = Channels24.MinBy(ch => neighbours.Where(n => n.Band == "2,4 GHz" && Math.Abs(n.Channel - ch) < 5)
                 .Sum(n => Weight(n.Rssi)));
             if (crowded >= 5)
                 r.Add(new Advice(Level.Warn, $"Canal {c.Channel} congestionado",
@@ -298,10 +297,10 @@ public static class Wifi
         }
         else if (c.Band == "5 GHz")
         {
-            var crowded = mine.Count(n => n.Band == "5 GHz" && n.Channel == c.Channel && n.Rssi > -85);
+            var crowded = neighbours.Count(n => n.Band == "5 GHz" && n.Channel == c.Channel && n.Rssi > -85);
             // 5 GHz channels do not overlap here, so only exact matches are counted; DFS channels
             // are left out of the candidates.
-            var quiet = Channels5.MinBy(ch => mine.Where(n => n.Band == "5 GHz" && n.Channel == ch).Sum(n => Weight(n.Rssi)));
+            var quiet = Channels5.MinBy(ch => neighbours.Where(n => n.Band == "5 GHz" && n.Channel == ch).Sum(n => Weight(n.Rssi)));
             r.Add(crowded >= 3
                 ? new Advice(Level.Warn, $"Canal {c.Channel} disputado", $"{crowded} redes vizinhas no mesmo canal. O canal {quiet} está mais livre.")
                 : new Advice(Level.Ok, $"5 GHz no canal {c.Channel}", "Banda rápida e com pouca interferência."));
