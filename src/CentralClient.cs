@@ -101,12 +101,11 @@ public sealed class CentralClient
         var s = App.Settings;
         // The trailing slash is trimmed from the base URL so that joining it with a path starting
         // with '/' never produces a double slash.
-        var req = new HttpRequestMessage(method, s.CentralUrl.TrimEnd('/') + path)
+        return new HttpRequestMessage(method, s.CentralUrl.TrimEnd('/') + path)
         {
             Content = JsonContent.Create(body),
             Headers = { Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", s.CentralToken.Trim()) },
         };
-        return req;
     }
 
     private void SetStatus(string text) { Status = text; StatusChanged?.Invoke(); }

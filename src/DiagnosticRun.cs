@@ -340,7 +340,7 @@ public sealed class DiagnosticRun
     {
         // Jitter is the mean absolute difference between consecutive replies. For 10, 14 and 12 ms
         // the differences are 4 and 2, which gives 3 ms; with fewer than two replies it is 0.
-        var jitter = rtts.Count < 2 ? 0d : rtts.Zip(rtts.Skip(1), (a, b) => (double)Math.Abs(b - a)).Average();
+        var jitter = rtts.Count < 2 ? 0d : rtts.Zip(rtts.Skip(1), (a, b) => Math.Abs(b - a)).Average();
         // Max falls back to 0 when every probe was lost, while Avg stays null so that callers can
         // tell total loss apart from 0 ms.
         return new PingStats(sent, lost, rtts.Count > 0 ? rtts.Average() : null, jitter, rtts.DefaultIfEmpty(0).Max());

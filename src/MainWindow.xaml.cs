@@ -586,7 +586,7 @@ public partial class MainWindow : Window
         VerdictGlyph.Foreground = brush;
         VerdictGlyph.Text = level switch { Level.Ok => "✓", Level.Warn => "!", Level.Bad => "✕", _ => "…" };
         VerdictRing.Effect = level is null ? null
-            : new DropShadowEffect { Color = ((System.Windows.Media.SolidColorBrush)brush).Color, BlurRadius = 18, ShadowDepth = 0, Opacity = .8 };
+            : new DropShadowEffect { Color = ((SolidColorBrush)brush).Color, BlurRadius = 18, ShadowDepth = 0, Opacity = .8 };
         VerdictTitle.Text = title;
         VerdictTitle.Foreground = level is null ? (Brush)FindResource("Text") : brush;
         VerdictDetail.Text = detail;

@@ -1,17 +1,7 @@
-using System;
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using ValroRio.Controls;
 using ValroRio.Core;
-using ValroRio.Service;
 
 namespace ValroRio {
 /// <summary>Ponto fixo na tela: fica sempre à vista, fecha num clique.</summary>

@@ -5,7 +5,7 @@ namespace ValroRio.Core;
 
 public sealed record ProcMem(string Name, int Count, long WorkingSet, long Private, double PctOfTotal)
 {
-    public string CountText => Count == 1 ? "1" : Count.ToString();
+    public string CountText => Count.ToString();
     public string WorkingSetText => Format.Bytes(WorkingSet);
     public string PrivateText => Format.Bytes(Private);
     public string PctText => $"{PctOfTotal:0.0}%";

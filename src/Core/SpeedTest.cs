@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 
 namespace ValroRio.Core;
@@ -346,6 +347,3 @@ public sealed class SpeedTest
         protected override bool TryComputeLength(out long length) { length = (long)_chunk.Length * _repeat; return true; }
     }
 }
-
-/// <summary>Caixa para o contador de bytes (Interlocked precisa de uma referência a um campo).</summary>
-public sealed class StrongBox<T> { public T Value = default!; }

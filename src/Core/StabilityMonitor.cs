@@ -51,7 +51,7 @@ public sealed class StabilityMonitor
         lock (_lock)
             return _minutes.Where(kv => kv.Key >= from)
                            .Select(kv => (kv.Key, kv.Value)).ToList();
-        }
+    }
 
     /// <summary>Headline numbers over a range (a minute, or any span just above it, like 90 s).</summary>
     public StabilitySummary Summary(int point, DateTime from)
@@ -199,7 +199,7 @@ public sealed class StabilityMonitor
             if (_outageStart is null)
             {
                 // Opening: a full window with the Internet failing every second.
-                if (_window.Count == 3 && Enumerable.All(_window, x => x[Internet]))
+                if (_window.Count == 3 && _window.All(x => x[Internet]))
                 {
                     _outageStart = when.AddSeconds(-2);
                     _outageSeconds.Clear();

@@ -1,10 +1,4 @@
-using System.IO.Pipes;
 using System.ServiceProcess;
-using System.Text.Json;
-using Microsoft.Diagnostics.Tracing.Parsers;
-using Microsoft.Diagnostics.Tracing.Parsers.Kernel;
-using Microsoft.Diagnostics.Tracing.Session;
-using ValroRio.Core;
 
 namespace ValroRio.Service {
 public sealed class NetService : ServiceBase {

@@ -1,14 +1,5 @@
-using System;
-using System.IO;
 using System.IO.Pipes;
-using System.ServiceProcess;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.Diagnostics.Tracing.Parsers;
-using Microsoft.Diagnostics.Tracing.Parsers.Kernel;
-using Microsoft.Diagnostics.Tracing.Session;
-using ValroRio.Core;
 
 namespace ValroRio.Service {
 /// <summary>Entrega ao app a "foto" dos contadores, um JSON por linha, até um por segundo.</summary>
