@@ -42,7 +42,7 @@ public sealed class AppSettings
     public bool PrivateAsLan { get; set; }       // Private (RFC1918/ULA) hedefleri LAN sayılsın mı
     public double PlanDownMbps { get; set; }     // Paket indirme (Mbps)
     public double PlanUpMbps { get; set; }       // Paket yükleme (Mbps)
-    public string SpeedServer { get; set; } = SpeedTest.DefaultServer;   // OST sunucu adı
+    public string SpeedServer { get; set; } = SpeedTest.DefaultServer;   // LibreSpeed sunucu adresi
 
     // ---- Merkez ----
     public string CentralUrl { get; set; } = "";
